@@ -370,9 +370,9 @@ public sealed class MainForm : Form
                     }
                     else
                     {
-                        // Total bytes to download, summed from the plan, for example three files
-                        // of 1 MB each gives 3145728 and shows as 3.0 MB.
-                        var total = todo.Sum(t => t.Length);
+                        // Total bytes to download, summed from the plan: DownloadAsync reports what
+                        // it fetches, the .gz size for a compressed entry, so Compressed is summed.
+                        var total = todo.Sum(t => t.Compressed);
                         Log($"发现 {todo.Count} 个文件需要更新，共 {total / 1024.0 / 1024:F1} MB");
                         _progress.Maximum = 100;
 
