@@ -16,8 +16,8 @@ internal static class Program
 
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
         {
-            var name = file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '\\');
-            var target = Path.Combine(site, name.Replace('\\', Path.DirectorySeparatorChar));
+            var relative = file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar);
+            var target = Path.Combine(site, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
             var data = File.ReadAllBytes(file);
@@ -31,7 +31,7 @@ internal static class Program
             var time = File.GetLastWriteTime(file);
             entries.Add(new PatchEntry
             {
-                FileName = name,
+                FileName = relative.Replace(Path.DirectorySeparatorChar, '\\'),
                 Length = data.Length,
                 Compressed = compress ? packed.Length : data.Length,
                 Creation = time.AddTicks(-(time.Ticks % TimeSpan.TicksPerSecond)),
