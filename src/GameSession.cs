@@ -13,7 +13,7 @@ public static class GameSession
     {
         try
         {
-            var path = Path.Combine(clientDir, "Client.exe");
+            var path = Path.Combine(clientDir, Config.ClientExe);
             if (File.Exists(path))
             {
                 using var md5 = MD5.Create();

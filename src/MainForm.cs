@@ -179,7 +179,7 @@ public sealed class MainForm : Form
     private async Task BootstrapAsync()
     {
         Log($"登陆器目录：{Program.ClientDir}");
-        if (!File.Exists(Path.Combine(Program.ClientDir, "Client.exe")))
+        if (!File.Exists(Path.Combine(Program.ClientDir, Config.ClientExe)))
             Log("⚠ 未找到 Client.exe，进入游戏前请把它和登陆器放在同一目录。");
 
         _account.Text = Config.Account;
@@ -341,7 +341,7 @@ public sealed class MainForm : Form
     {
         if (CurrentServer is not { } server) { Warn("请先选择服务器"); return; }
 
-        var clientExe = Path.Combine(Program.ClientDir, "Client.exe");
+        var clientExe = Path.Combine(Program.ClientDir, Config.ClientExe);
         if (!File.Exists(clientExe))
         {
             Warn("未找到 Client.exe，请确认它和登陆器在同一目录");
