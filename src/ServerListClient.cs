@@ -23,8 +23,8 @@ namespace Launcher
     {
         private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
-        public async System.Threading.Tasks.Task<ServerListFile> FetchAsync(
-            string listUrl, string fallbackHost, int fallbackPort, System.Threading.CancellationToken ct = default)
+        public async Task<ServerListFile> FetchAsync(
+            string listUrl, string fallbackHost, int fallbackPort, CancellationToken ct = default)
         {
             var fallback = new ServerListFile
             {

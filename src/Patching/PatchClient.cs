@@ -39,9 +39,9 @@ namespace Launcher.Patching
         // ------------------------------------------------------------------
 
         /// <summary>下载并解析补丁清单。patchFileName 对应原版的 PatchFileName。</summary>
-        public async System.Threading.Tasks.Task<List<PatchEntry>> FetchManifestAsync(
+        public async Task<List<PatchEntry>> FetchManifestAsync(
             string patchFileName = "PList.gz",
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             var url = _baseUrl + patchFileName;
             using var response = await _http.GetAsync(
@@ -114,11 +114,11 @@ namespace Launcher.Patching
         /// <param name="clientDir">游戏客户端目录。</param>
         /// <param name="progress">带 Report(long bytes) 的进度回调。</param>
         /// <param name="ct">取消令牌。</param>
-        public async System.Threading.Tasks.Task DownloadAsync(
+        public async Task DownloadAsync(
             PatchEntry entry,
             string clientDir,
             IProgress<long>? progress = null,
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             // 原版按 "\" 拼路径、本地用 "d:\patch\" 混用，这里统一成正斜杠，避免落盘目录错乱
             var relative = entry.FileName.Replace('\\', '/');
