@@ -6,4 +6,4 @@ namespace Launcher;
 /// <param name="Outcome">登录结果类型。</param>
 /// <param name="Characters">角色列表。</param>
 /// <param name="Message">状态描述。</param>
-public sealed record LoginResult(LoginOutcome Outcome, List<SelectInfo> Characters, string Message);
+public sealed record LoginResult(LoginOutcome Outcome, List<SelectInfo>? Characters, string Message);

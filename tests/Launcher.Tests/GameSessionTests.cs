@@ -23,7 +23,7 @@ public class GameSessionTests : IClassFixture<LoginServerProcess>
 
         var login = await GameSession.LoginAsync("127.0.0.1", _port, _clientDir, account, "first1");
         Assert.Equal(LoginOutcome.Success, login.Outcome);
-        Assert.Empty(login.Characters);
+        Assert.Empty(login.Characters!);
 
         (ok, message) = await GameSession.RegisterAsync("127.0.0.1", _port, _clientDir, account, "other1", "a@b.c");
         Assert.False(ok);
@@ -43,7 +43,7 @@ public class GameSessionTests : IClassFixture<LoginServerProcess>
         var login = await GameSession.LoginAsync("127.0.0.1", _port, _clientDir, "test01", "pass01");
 
         Assert.Equal(LoginOutcome.Success, login.Outcome);
-        Assert.Collection(login.Characters,
+        Assert.Collection(login.Characters!,
             c => { Assert.Equal("战神", c.Name); Assert.Equal(45, c.Level); Assert.Equal(MirClass.Warrior, c.Class); Assert.Equal(MirGender.Male, c.Gender); },
             c => { Assert.Equal("小雪", c.Name); Assert.Equal(12, c.Level); Assert.Equal(MirClass.Wizard, c.Class); Assert.Equal(MirGender.Female, c.Gender); });
     }
