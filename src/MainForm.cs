@@ -408,7 +408,7 @@ public sealed class MainForm : Form
             {
                 // 失败时必须明确告知用户，而不是以为「没更新」
                 Log($"⚠ 更新失败：{ex.Message}");
-                var retry = MessageBox.Show(this,
+                var startAnyway = MessageBox.Show(this,
                     $"检查客户端更新失败：\n\n{ex.Message}\n\n" +
                     $"补丁站地址：{_patchUrl}\n\n" +
                     "常见原因：\n" +
@@ -419,7 +419,7 @@ public sealed class MainForm : Form
                     "检查更新失败", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 // The user may start the client anyway after a patch failure; anything but Yes
                 // aborts and restores the buttons.
-                if (retry != DialogResult.Yes)
+                if (startAnyway != DialogResult.Yes)
                 {
                     SetBusy(false, "更新失败");
                     return;
