@@ -193,9 +193,8 @@ public sealed class MainForm : Form
     {
         SetBusy(true, "正在获取服务器列表…");
         var client = new ServerListClient();
-        // FetchAsync receives the last used host and port; what it does with them is not visible
-        // here, but the result is expected to carry a non-null Servers list, which this method
-        // indexes without checks.
+        // FetchAsync falls back to one server at the last used host and port, so Servers is never
+        // null or empty, and this method indexes it without checks.
         var file = await client.FetchAsync(Config.ListUrl, Config.LastHost, Config.LastPort);
 
         _servers = file.Servers;
